@@ -224,8 +224,7 @@ namespace SyvaVia
 				}
 			} while( ! m_jobProcess.HasExited );		
 					
-			// Lines still buffered after exit are read only if capture is on, and they are joined
-			// with no newline between them.
+			// Lines still buffered after exit are read only if capture is on.
 			string tidyUp = m_outputCapture ? 				/// this handles data received after the launch process exited
 				captureTrailingOutput( m_jobProcess.StandardOutput ) : "";
 			// The owner always gets exactly one call with finished true on the Output channel,
@@ -240,16 +239,15 @@ namespace SyvaVia
 		private void		captureStandardError()				/// call to start capturing stdErr
 		{
 			// seems to send VC++ compiler output, hanging on right now
-			char thisChar;
+			int thisChar;
 			do 
 			{
-				// Read returns -1 at end of stream, which this cast turns into the char U+FFFF and
-				// passes on as text.
-				thisChar = (char) m_jobProcess.StandardError.Read();	// sits waiting here, doesn't dump its buffer until job is over
+				// Read returns -1 at end of stream, which is no character and is not passed on.
+				thisChar = m_jobProcess.StandardError.Read();	// sits waiting here, doesn't dump its buffer until job is over
 				// Only carriage returns are dropped, so each CRLF reaches the owner as a lone
 				// newline.
-				if( ! thisChar.Equals( '\r' ) )
-					m_owner.Received( thisChar.ToString(),
+				if( thisChar != -1 && thisChar != '\r' )
+					m_owner.Received( ((char) thisChar).ToString(),
 						DosDotNetChannel.Error, false );
 			} while( ! m_jobProcess.HasExited );
 			// The pauses around the final ReadToEnd give the shell time to flush stdErr after it
@@ -275,7 +273,7 @@ namespace SyvaVia
 				// A null finish string never equals a line, so the whole remaining stream is read.
 				if( line.Equals( m_finishCaptureString ) )
 					break;
-				trailer.Append( line );
+				trailer.Append( line + "\n" );
 			}
 			return trailer.ToString();
 		}
@@ -297,6 +295,7 @@ namespace SyvaVia
 			// finished.
 			while( ! m_jobProcess.HasExited )
 				Thread.Sleep( 500 );								// should work like a final join
+			m_jobResult = m_jobProcess.ExitCode == 0 ? JobResult.RanOK : JobResult.RanWithErrors;	// final value
 		}
 		
 		
