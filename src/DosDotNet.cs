@@ -156,6 +156,7 @@ namespace SyvaVia
 					if( m_jobProcess != null )				m_jobProcess.Kill();
 				}
 				m_jobResult = JobResult.DidntRun;
+				throw;											// so the caller learns the shell didn't start
 			}
 		}
 		
@@ -193,8 +194,8 @@ namespace SyvaVia
 	
 			do
 			{
-				// ReadLine returns null once stdOut is closed, so the loop spins on null until
-				// HasExited turns true.
+				// ReadLine returns null once stdOut is closed; the loop ends at that null once HasExited
+				// is true, so no line written before the exit is lost.
 				line = m_jobProcess.StandardOutput.ReadLine();
 				if( line != null )
 				{
@@ -222,9 +223,9 @@ namespace SyvaVia
 								DosDotNetChannel.Output, false );
 					}
 				}
-			} while( ! m_jobProcess.HasExited );		
+			} while( line != null || ! m_jobProcess.HasExited );		
 					
-			// Lines still buffered after exit are read only if capture is on.
+			// The loop has read stdOut to its end, so this finds nothing more.
 			string tidyUp = m_outputCapture ? 				/// this handles data received after the launch process exited
 				captureTrailingOutput( m_jobProcess.StandardOutput ) : "";
 			// The owner always gets exactly one call with finished true on the Output channel,
@@ -291,10 +292,12 @@ namespace SyvaVia
 	
 		public void WaitOnCompletion()							/// sits idle until cmd.exe & so program we're calling exits
 		{
-			// Polls every 500 ms; it returns on process exit, not when the capture threads have
-			// finished.
+			// Polls every 500 ms for the exit, then waits for the capture threads to pass on the
+			// last output (Finish drops them).
 			while( ! m_jobProcess.HasExited )
 				Thread.Sleep( 500 );								// should work like a final join
+			if( m_outputThread != null )			m_outputThread.Join();
+			if( m_errorThread != null )				m_errorThread.Join();
 			m_jobResult = m_jobProcess.ExitCode == 0 ? JobResult.RanOK : JobResult.RanWithErrors;	// final value
 		}
 		

@@ -34,9 +34,9 @@ namespace SyvaVia
 			public string Output { get { lock( this ) return m_text[(int) DosDotNet.DosDotNetChannel.Output].ToString(); } }
 			public string Error { get { lock( this ) return m_text[(int) DosDotNet.DosDotNetChannel.Error].ToString(); } }
 
-			public void WaitClosed()						/// waits for both finished calls, then checks there was one each
+			public void WaitClosed( int timeout )			/// waits up to timeout ms for both finished calls, then checks there was one each
 			{
-				Assert.True( SpinWait.SpinUntil( () => { lock( this ) return m_finished[1] > 0 && m_finished[2] > 0; }, 20000 ) );
+				Assert.True( SpinWait.SpinUntil( () => { lock( this ) return m_finished[1] > 0 && m_finished[2] > 0; }, timeout ) );
 				Assert.Equal( new[] { 0, 1, 1 }, m_finished );
 			}
 		}
@@ -50,16 +50,18 @@ namespace SyvaVia
 			foreach( string line in lines )
 				monitor.m_job.Load( line + "\n" );
 			monitor.m_job.WaitOnCompletion();
-			monitor.WaitClosed();
+			monitor.WaitClosed( 0 );
 			return monitor;
 		}
 
 		[Fact]
 		public void OutputBetweenCaptureStringsReachesTheOwner()
 		{
-			// the pause keeps the shell up until its lines are read: after exit, lines are read only while capture is on
-			Collector monitor = run( "BEGIN", "END", "echo before", "echo BEGIN", "echo one", "echo two", "echo END", "echo after", "sleep 1", "exit" );
+			Collector monitor = run( "BEGIN", "END", "echo before", "echo BEGIN", "echo one", "echo two", "echo END", "echo after", "exit" );
 			Assert.Equal( "one\ntwo\n", monitor.Output );
+			// lines that are read after the shell has exited
+			monitor = run( "BEGIN", "END", "(sleep 1; echo before; echo BEGIN; echo one; echo END) &", "exit" );
+			Assert.Equal( "one\n", monitor.Output );
 		}
 
 		[Fact]
@@ -78,7 +80,7 @@ namespace SyvaVia
 			foreach( string line in new[] { "echo BEGIN", "echo sent", "exit" } )
 				monitor.m_job.SendLine( line );
 			monitor.m_job.WaitOnCompletion();
-			monitor.WaitClosed();
+			monitor.WaitClosed( 0 );
 			Assert.Equal( "sent\n", monitor.Output );
 		}
 
@@ -89,16 +91,16 @@ namespace SyvaVia
 			monitor.m_job.Start();
 			Assert.True( monitor.m_job.Running );
 			monitor.m_job.Finish();
-			monitor.WaitClosed();
+			monitor.WaitClosed( 20000 );
 			Assert.False( monitor.m_job.Running );
 		}
 
 		[Fact]
-		public void MissingShellLeavesDidntRun()
+		public void MissingShellThrowsAndLeavesDidntRun()
 		{
 			Collector monitor = new Collector();
 			monitor.m_job.CommandShell = "no-such-shell.exe";
-			monitor.m_job.Start();
+			Assert.ThrowsAny<System.Exception>( monitor.m_job.Start );
 			Assert.Equal( DosDotNet.JobResult.DidntRun, monitor.m_job.Result );
 		}
 
