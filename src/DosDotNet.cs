@@ -191,6 +191,7 @@ namespace SyvaVia
 		private	void captureStandardOutput()						/// call to start capturing stdOut
 		{
 			string line;
+			m_outputCapture = m_startCaptureString == null;		// with no start string, capture is on from the first line
 	
 			do
 			{
@@ -201,8 +202,8 @@ namespace SyvaVia
 				{
 					if( ! m_outputCapture )							/// start checking for start capture line 
 					{
-						// With no start string, the first line read switches capture on and is
-						// itself dropped, not passed to the owner.
+						// With no start string, capture is off only after a finish line; the next
+						// line then switches it on again and is itself dropped.
 						if( m_startCaptureString == null ||
 							line.Equals( m_startCaptureString ) )
 						{

@@ -105,10 +105,10 @@ namespace SyvaVia
 		}
 
 		[Fact]
-		public void WithoutStartStringTheFirstLineIsDropped()
+		public void WithoutStartStringEveryLinePasses()
 		{
 			Collector monitor = run( null, null, "echo first", "echo second", "echo third", "exit" );
-			Assert.Equal( "second\nthird\n", monitor.Output );
+			Assert.Equal( "first\nsecond\nthird\n", monitor.Output );
 		}
 
 		[Fact]
