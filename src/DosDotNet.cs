@@ -34,7 +34,7 @@ namespace SyvaVia
 		
 		
 		private	string			m_cmdShell = "cmd.exe";			// the command shell we use, we need to specify full path
-		private string			sm_dotNetConfig					// string to configure the VC++ build environment 
+		private string			m_cmdShellArguments				// string to configure the VC++ build environment 
 			= @"/k ""C:\Program Files\Microsoft Visual Studio .NET 2003\Common7\Tools\vsvars32.bat""";	
 		
 		private	JobResult		m_jobResult = JobResult.DidntRun;
@@ -99,8 +99,8 @@ namespace SyvaVia
 		
 		public string	CommandShellArguments					/// getter for command shell arguments (configuration etc.)
 		{
-			get { return sm_dotNetConfig; }
-			set { sm_dotNetConfig = value; }
+			get { return m_cmdShellArguments; }
+			set { m_cmdShellArguments = value; }
 		}
 	
 		// start hands on methods
@@ -173,7 +173,7 @@ namespace SyvaVia
 			startInfo.WorkingDirectory	= Path.GetDirectoryName(m_cmdShell); // sets the default directory
 			// The /k switch keeps the shell open after the setup batch file runs, so Load and
 			// SendLine can feed it commands afterwards.
-			startInfo.Arguments					= sm_dotNetConfig;
+			startInfo.Arguments					= m_cmdShellArguments;
 			startInfo.UseShellExecute			= false;
 			startInfo.CreateNoWindow			= true;		// window is hidden 
 			return startInfo;
