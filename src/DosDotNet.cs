@@ -226,12 +226,9 @@ namespace SyvaVia
 				}
 			} while( line != null || ! m_jobProcess.HasExited );		
 					
-			// The loop has read stdOut to its end, so this finds nothing more.
-			string tidyUp = m_outputCapture ? 				/// this handles data received after the launch process exited
-				captureTrailingOutput( m_jobProcess.StandardOutput ) : "";
 			// The owner always gets exactly one call with finished true on the Output channel,
 			// even with empty text.
-			m_owner.Received( tidyUp, DosDotNetChannel.Output, true );		
+			m_owner.Received( "", DosDotNetChannel.Output, true );		
 		}
 	
 		/**
